@@ -1,0 +1,17 @@
+namespace NS_ComDev.My {
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using Microsoft.VisualBasic;
+    
+    
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "8.0.0.0")]
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+    internal class MyComputer : global::Microsoft.VisualBasic.Devices.Computer {
+        
+        [global::System.Diagnostics.DebuggerHiddenAttribute()]
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+        public MyComputer() :
+                base() {
+        }
+    }
+}
