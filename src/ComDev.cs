@@ -153,13 +153,11 @@ namespace NS_ComDev
 			// Logging failures are swallowed so that sending and receiving still go ahead.
 			try
 			{
-				FileStream fs_log = new FileStream(logfile, FileMode.Append);
-				StreamWriter sw_log = new StreamWriter(fs_log);
-				
-				sw_log.Write(DateAndTime.Now.ToString() + "    " + msg + "\r\n");
-				sw_log.Close();
-				fs_log.Close();
-				
+				using (FileStream fs_log = new FileStream(logfile, FileMode.Append))
+				using (StreamWriter sw_log = new StreamWriter(fs_log))
+				{
+					sw_log.Write(DateAndTime.Now.ToString() + "    " + msg + "\r\n");
+				}
 			}
 
 			catch (Exception)
