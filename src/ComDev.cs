@@ -135,9 +135,7 @@ namespace NS_ComDev
 				return;
 			}
 			
-			int i = 0;
-			int loopTo = loglen - 1;
-			for (i = 0; i <= loopTo; i++)
+			for (int i = 0; i < loglen; i++)
 			{
 				// Pads to two digits, e.g. 10 logs as "0A" and 255 as "FF".
 				if (log[i] < 16)
