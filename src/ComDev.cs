@@ -140,11 +140,11 @@ namespace NS_ComDev
 				// Pads to two digits, e.g. 10 logs as "0A" and 255 as "FF".
 				if (log[i] < 16)
 				{
-					msg = msg + "0" + Conversion.Hex(log[i]).ToString() + " ";
+					msg = msg + "0" + Conversion.Hex(log[i]) + " ";
 				}
 				else
 				{
-					msg = msg + Conversion.Hex(log[i]).ToString() + " ";
+					msg = msg + Conversion.Hex(log[i]) + " ";
 				}
 			}
 			
